@@ -1,0 +1,165 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using Microsoft.Win32;
+
+namespace NitroMethod
+{
+    /// <summary>
+    /// Runs the main window: wires its named elements, holds the chosen video and output,
+    /// and keeps every text it sets in code up to date with the language.
+    /// </summary>
+    internal sealed class MainController
+    {
+        public readonly MainWindow Window;
+
+        private readonly Dictionary<TextBlock, Func<string>> texts = new Dictionary<TextBlock, Func<string>>();
+        private string input, output;
+        private PatchState state;
+        private string snapBase;
+        private bool snapRun, snapLicensed, snapTrial;
+
+        public MainController(string songPath)
+        {
+            Window = new MainWindow();
+            MainWindow w = Window;
+            Themes.Apply(w.Resources);
+            w.Glow.Color = Themes.ColorOf("Pink");
+            ApplyLanguage();
+
+            w.LangButton.Click += (s, e) =>
+            {
+                UiPrefs.Lang = L.Arabic ? "en" : "ar";
+                L.Arabic = UiPrefs.Lang == "ar";
+                ApplyLanguage();
+                UiPrefs.Save();
+            };
+            w.ThemeButton.Click += (s, e) =>
+            {
+                UiPrefs.Theme = Themes.IsDark ? "light" : "dark";
+                Themes.Apply(w.Resources);
+                w.Glow.Color = Themes.ColorOf("Pink");
+                UiPrefs.Save();
+            };
+            w.DropZone.DragEnter += (s, e) => w.DropZone.SetResourceReference(Border.BackgroundProperty, "DropActive");
+            w.DropZone.DragLeave += (s, e) => w.DropZone.SetResourceReference(Border.BackgroundProperty, "DropFill");
+            w.DropZone.Drop += (s, e) =>
+            {
+                w.DropZone.SetResourceReference(Border.BackgroundProperty, "DropFill");
+                string[] files = e.Data.GetData(DataFormats.FileDrop) as string[];
+                if (files != null && files.Length > 0) Choose(files[0]);
+            };
+            w.ChooseLink.Click += OpenVideo;
+            w.ChangeLink.Click += OpenVideo;
+            w.NitroRadio.Checked += (s, e) => DefaultOutput();
+            w.NovaRadio.Checked += (s, e) => DefaultOutput();
+            w.OutputButton.Click += SaveAs;
+
+            if (songPath != null) w.Dispatcher.BeginInvoke(new Action(() => Choose(songPath)));
+            UpdateStart();
+        }
+
+        public void ArmSnapshot(string snapBase, bool run, bool licensed, bool trial)
+        {
+            this.snapBase = snapBase;
+            snapRun = run;
+            snapLicensed = licensed;
+            snapTrial = trial;
+        }
+
+        private string Method
+        {
+            get { return Window.NovaRadio.IsChecked == true ? "Nova" : "Nitro"; }
+        }
+
+        private void Say(string text)
+        {
+            MessageBox.Show(text, "Nitro Method", MessageBoxButton.OK, MessageBoxImage.Information);
+        }
+
+        /// <summary>Sets a text made in code, and sets it again when the language changes.</summary>
+        private void Show(TextBlock block, Func<string> text)
+        {
+            texts[block] = text;
+            block.Text = text();
+        }
+
+        private void ApplyLanguage()
+        {
+            L.Apply(Window.Resources);
+            Window.FlowDirection = L.IsRtl ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
+            foreach (KeyValuePair<TextBlock, Func<string>> entry in texts) entry.Key.Text = entry.Value();
+        }
+
+        private void UpdateStart()
+        {
+            Window.StartButton.IsEnabled = input != null;
+            Window.OutputButton.IsEnabled = input != null;
+            Show(Window.StartText, () => L.T(input == null ? "chooseVideoFirst" : "start"));
+        }
+
+        private void OpenVideo(object sender, RoutedEventArgs e)
+        {
+            OpenFileDialog dialog = new OpenFileDialog { Title = L.T("openTitle"), Filter = L.T("mp4Filter") };
+            if (dialog.ShowDialog(Window) == true) Choose(dialog.FileName);
+        }
+
+        private void Choose(string path)
+        {
+            if (!path.EndsWith(".mp4", StringComparison.OrdinalIgnoreCase))
+            {
+                Say(L.T("needMp4"));
+                return;
+            }
+            input = Path.GetFullPath(path);
+            Window.FileNameText.Text = Path.GetFileName(input);
+            Window.EmptyDrop.Visibility = Visibility.Collapsed;
+            Window.ChosenPanel.Visibility = Visibility.Visible;
+            DefaultOutput();
+            UpdateStart();
+            Inspect();
+        }
+
+        private async void Inspect()
+        {
+            string path = input;
+            state = PatchState.Unreadable;
+            Show(Window.StateText, () => L.T("inspecting"));
+            PatchState found = await Task.Run(() => VideoInspector.Inspect(path));
+            if (path != input) return;
+            state = found;
+            string key = found == PatchState.Clean ? "clean" : found == PatchState.PatchedNitro ? "patchedNitro"
+                : found == PatchState.PatchedNova ? "patchedNova" : found == PatchState.PatchedBoth ? "patchedBoth" : "inspectFail";
+            Show(Window.StateText, () => L.T(key));
+        }
+
+        private void DefaultOutput()
+        {
+            if (input == null) return;
+            output = Path.Combine(Path.GetDirectoryName(input), Path.GetFileNameWithoutExtension(input) + " (" + Method + ").mp4");
+            Window.OutputText.Text = output;
+        }
+
+        private void SaveAs(object sender, RoutedEventArgs e)
+        {
+            SaveFileDialog dialog = new SaveFileDialog
+            {
+                Title = L.T("saveTitle"),
+                Filter = L.T("mp4Filter"),
+                InitialDirectory = Path.GetDirectoryName(output),
+                FileName = Path.GetFileName(output),
+            };
+            if (dialog.ShowDialog(Window) != true) return;
+            if (string.Equals(Path.GetFullPath(dialog.FileName), input, StringComparison.OrdinalIgnoreCase))
+            {
+                Say(L.T("sameFile"));
+                return;
+            }
+            output = dialog.FileName;
+            Window.OutputText.Text = output;
+        }
+    }
+}
