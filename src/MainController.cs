@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Threading;
 using Microsoft.Win32;
 
 namespace NitroMethod
@@ -19,6 +22,7 @@ namespace NitroMethod
         private readonly Dictionary<TextBlock, Func<string>> texts = new Dictionary<TextBlock, Func<string>>();
         private string input, output;
         private PatchState state;
+        private CancellationTokenSource running;
         private string snapBase;
         private bool snapRun, snapLicensed, snapTrial;
 
@@ -57,6 +61,32 @@ namespace NitroMethod
             w.NitroRadio.Checked += (s, e) => DefaultOutput();
             w.NovaRadio.Checked += (s, e) => DefaultOutput();
             w.OutputButton.Click += SaveAs;
+            w.StartButton.Click += Start;
+            w.CancelButton.Click += (s, e) =>
+            {
+                w.CancelButton.IsEnabled = false;
+                Show(w.StageText, () => L.T("cancelling"));
+                running.Cancel();
+            };
+            w.ShowFolderButton.Click += (s, e) => Process.Start("explorer.exe", "/select,\"" + output + "\"");
+            w.AgainButton.Click += (s, e) =>
+            {
+                input = null;
+                output = null;
+                w.OutputText.Text = "";
+                w.EmptyDrop.Visibility = Visibility.Visible;
+                w.ChosenPanel.Visibility = Visibility.Collapsed;
+                ShowPanel(w.FormPanel);
+                UpdateStart();
+            };
+            w.Closing += (s, e) =>
+            {
+                if (running == null) return;
+                if (MessageBox.Show(L.T("quitBusy"), "Nitro Method", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+                    running.Cancel();
+                else
+                    e.Cancel = true;
+            };
 
             if (songPath != null) w.Dispatcher.BeginInvoke(new Action(() => Choose(songPath)));
             UpdateStart();
@@ -99,6 +129,93 @@ namespace NitroMethod
             Window.StartButton.IsEnabled = input != null;
             Window.OutputButton.IsEnabled = input != null;
             Show(Window.StartText, () => L.T(input == null ? "chooseVideoFirst" : "start"));
+        }
+
+        private void ShowPanel(StackPanel panel)
+        {
+            foreach (StackPanel each in new[] { Window.FormPanel, Window.ProgressPanel, Window.DonePanel })
+                each.Visibility = each == panel ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        private async void Start(object sender, RoutedEventArgs e)
+        {
+            if (!File.Exists(input))
+            {
+                Say(L.T("inputGone"));
+                return;
+            }
+            string before = state == PatchState.PatchedNitro ? "Nitro" : state == PatchState.PatchedNova ? "Nova"
+                : state == PatchState.PatchedBoth ? L.T("bothMethods") : null;
+            if (before != null && MessageBox.Show(L.F("reprocess", before), "Nitro Method",
+                MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
+            if (!File.Exists(Engine.ExePath))
+            {
+                Say(L.T("incomplete"));
+                return;
+            }
+
+            string method = Method, source = input, target = output;
+            ShowPanel(Window.ProgressPanel);
+            Show(Window.ProgressTitle, () => L.F("processingWith", method));
+            Show(Window.StageText, () => L.T("preparing"));
+            Window.Bar.Value = 0;
+            Window.CancelButton.IsEnabled = true;
+            Stopwatch watch = Stopwatch.StartNew();
+            Func<string> elapsed = () => L.F("secShort", (int)watch.Elapsed.TotalSeconds);
+            Show(Window.ElapsedText, elapsed);
+            DispatcherTimer timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+            timer.Tick += (s, a) => Show(Window.ElapsedText, elapsed);
+            timer.Start();
+            running = new CancellationTokenSource();
+            Task<int> job;
+            try
+            {
+                job = Engine.Run(line => Window.Dispatcher.BeginInvoke(new Action(() => Stage(line))),
+                    running.Token, "process", method.ToLowerInvariant(), source, target);
+            }
+            catch (Exception)
+            {
+                job = null;
+            }
+            int code = job == null ? -1 : await job;
+            timer.Stop();
+            watch.Stop();
+            bool cancelled = running.IsCancellationRequested;
+            running = null;
+            if (cancelled)
+            {
+                try { File.Delete(target); } catch { }
+                ShowPanel(Window.FormPanel);
+                return;
+            }
+            if (code != 0)
+            {
+                ShowPanel(Window.FormPanel);
+                Say(L.T(job == null ? "startFail" : "patchFail"));
+                return;
+            }
+            long sizeBefore = new FileInfo(source).Length, sizeAfter = new FileInfo(target).Length;
+            Window.OriginalSize.Text = Megabytes(sizeBefore);
+            Show(Window.ProcessedSize, () => Megabytes(sizeAfter) + (sizeAfter == sizeBefore ? L.T("sameSize") : ""));
+            int seconds = (int)Math.Round(watch.Elapsed.TotalSeconds);
+            Show(Window.DoneInfo, () => L.F("doneInfo", method, seconds));
+            ShowPanel(Window.DonePanel);
+        }
+
+        /// <summary>Shows one of the engine's stage lines: a stage word, with a percent after "processing".</summary>
+        private void Stage(string line)
+        {
+            if (running == null || running.IsCancellationRequested) return;
+            string[] parts = line.Split(' ');
+            int percent;
+            if (parts[0] == "processing" && parts.Length == 2 && int.TryParse(parts[1], out percent)) Window.Bar.Value = percent;
+            if (parts[0] == "preparing" || parts[0] == "audio" || parts[0] == "processing" || parts[0] == "saving")
+                Show(Window.StageText, () => L.T(parts[0]));
+        }
+
+        private static string Megabytes(long bytes)
+        {
+            return string.Format("{0:0.0} MB", bytes / 1048576.0);
         }
 
         private void OpenVideo(object sender, RoutedEventArgs e)
