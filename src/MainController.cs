@@ -23,6 +23,8 @@ namespace NitroMethod
         private string input, output;
         private PatchState state;
         private CancellationTokenSource running;
+        private bool licensed;
+        private string reason, machine = "";
         private string snapBase;
         private bool snapRun, snapLicensed, snapTrial;
 
@@ -88,6 +90,8 @@ namespace NitroMethod
                     e.Cancel = true;
             };
 
+            w.Loaded += (s, e) => CheckLicense();
+
             if (songPath != null) w.Dispatcher.BeginInvoke(new Action(() => Choose(songPath)));
             UpdateStart();
         }
@@ -126,9 +130,55 @@ namespace NitroMethod
 
         private void UpdateStart()
         {
-            Window.StartButton.IsEnabled = input != null;
+            Window.StartButton.IsEnabled = input != null && licensed;
             Window.OutputButton.IsEnabled = input != null;
-            Show(Window.StartText, () => L.T(input == null ? "chooseVideoFirst" : "start"));
+            Show(Window.StartText, () => L.T(!licensed ? "checking" : input == null ? "chooseVideoFirst" : "start"));
+        }
+
+        /// <summary>Asks the engine for the licence; anything but "ok" opens the activation dialog.</summary>
+        private async void CheckLicense()
+        {
+            licensed = false;
+            UpdateStart();
+            string line = null;
+            try
+            {
+                await Engine.Run(each => line = line ?? each, CancellationToken.None, "license");
+                reason = LicenseReason(line);
+            }
+            catch (Exception)
+            {
+                reason = "engineMissing";
+            }
+            licensed = reason == null;
+            UpdateStart();
+            if (!licensed) Activate();
+        }
+
+        /// <summary>Reads the engine's "STATE MACHINE" line: the text key of its state, null for ok.</summary>
+        private string LicenseReason(string line)
+        {
+            string[] states = { "ok", "missing", "expired", "wrong_machine", "invalid", "clock", "revoked", "offline" };
+            string[] reasons = { null, "reasonMissing", "reasonExpired", "reasonWrongMachine", "reasonInvalid", "clock", "revoked", "needInternet" };
+            string[] parts = (line ?? "").Trim().Split(new[] { ' ' }, 2);
+            int at = Array.IndexOf(states, parts[0]);
+            if (at < 0) return "verifyFail";
+            machine = parts.Length > 1 ? parts[1].Trim() : "";
+            return machine.Length == 0 ? "noDevice" : reasons[at];
+        }
+
+        private void Activate()
+        {
+            ActivationWindow dialog = new ActivationWindow(reason, machine) { Owner = Window };
+            dialog.ShowDialog();
+            if (dialog.Retry)
+            {
+                CheckLicense();
+                return;
+            }
+            licensed = dialog.Licensed;
+            if (licensed) UpdateStart();
+            else Window.Close();
         }
 
         private void ShowPanel(StackPanel panel)

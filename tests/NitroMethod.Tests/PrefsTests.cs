@@ -28,5 +28,22 @@ namespace NitroMethod.Tests
             Assert.Equal("light", UiPrefs.Theme);
             Assert.False(L.Arabic);
         }
+
+        [Fact]
+        public void PendingRequestIsKeptAndClearRequestForgetsOnlyIt()
+        {
+            new PendingActivation { Email = "sam@example.com", Name = "Sam\nLee", RequestId = "r1", Secret = "s1" }.Save();
+            PendingActivation loaded = PendingActivation.Load();
+            Assert.True(loaded.HasRequest);
+            Assert.Equal("r1", loaded.RequestId);
+            Assert.Equal("s1", loaded.Secret);
+            Assert.Equal("Sam Lee", loaded.Name);
+
+            loaded.ClearRequest();
+            PendingActivation after = PendingActivation.Load();
+            Assert.False(after.HasRequest);
+            Assert.Equal("sam@example.com", after.Email);
+            Assert.Equal("Sam Lee", after.Name);
+        }
     }
 }
