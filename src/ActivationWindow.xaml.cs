@@ -11,15 +11,18 @@ namespace NitroMethod
 {
     /// <summary>
     /// The licence dialog: e-mail activation through ActivationClient, with the unfinished request
-    /// kept in PendingActivation. It ends licensed, asking for a retry, or closed.
+    /// kept in PendingActivation, and the free trial's offer. It ends licensed, in trial, asking for
+    /// a retry, or closed.
     /// </summary>
     internal partial class ActivationWindow : Window
     {
         public const string BuyUrl = "https://nitromethod.example/buy";
 
         public bool Licensed, Retry;
+        public TrialResult Trial;
 
         private readonly string machine;
+        private TrialResult offer;
         private readonly PendingActivation pending = PendingActivation.Load();
         private readonly DispatcherTimer poll = new DispatcherTimer { Interval = TimeSpan.FromSeconds(60) };
 
@@ -50,9 +53,15 @@ namespace NitroMethod
                 pending.ClearRequest();
                 Step(EmailStep);
             };
+            TrialButton.Click += (s, e) =>
+            {
+                Trial = offer;
+                Close();
+            };
             BuyLink.Click += (s, e) => Process.Start(BuyUrl);
             poll.Tick += (s, e) => Check(false);
             Closed += (s, e) => poll.Stop();
+            LoadTrial();
 
             if (new[] { "engineMissing", "verifyFail", "noDevice", "clock", "needInternet" }.Contains(reason))
             {
@@ -66,6 +75,20 @@ namespace NitroMethod
             else
             {
                 Step(EmailStep);
+            }
+        }
+
+        private async void LoadTrial()
+        {
+            try
+            {
+                offer = await ActivationClient.TrialStatus(machine);
+                TrialOfferText.Text = MainController.TrialCounts(offer, "trialOffer", "trialOfferLeft", "trialUsedUp");
+                TrialButton.IsEnabled = offer.Remaining != 0;
+            }
+            catch (ActivationException ex)
+            {
+                TrialOfferText.Text = MainController.TrialError(ex);
             }
         }
 

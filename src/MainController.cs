@@ -24,6 +24,7 @@ namespace NitroMethod
         private PatchState state;
         private CancellationTokenSource running;
         private bool licensed;
+        private TrialResult trial;
         private string reason, machine = "";
         private string snapBase;
         private bool snapRun, snapLicensed, snapTrial;
@@ -90,6 +91,8 @@ namespace NitroMethod
                     e.Cancel = true;
             };
 
+            w.TrialActivateButton.Click += (s, e) => Activate();
+            w.TrialBuyButton.Click += (s, e) => Process.Start(ActivationWindow.BuyUrl);
             w.Loaded += (s, e) => CheckLicense();
 
             if (songPath != null) w.Dispatcher.BeginInvoke(new Action(() => Choose(songPath)));
@@ -130,9 +133,10 @@ namespace NitroMethod
 
         private void UpdateStart()
         {
-            Window.StartButton.IsEnabled = input != null && licensed;
+            bool open = licensed || trial != null;
+            Window.StartButton.IsEnabled = input != null && open;
             Window.OutputButton.IsEnabled = input != null;
-            Show(Window.StartText, () => L.T(!licensed ? "checking" : input == null ? "chooseVideoFirst" : "start"));
+            Show(Window.StartText, () => L.T(!open ? "checking" : input == null ? "chooseVideoFirst" : "start"));
         }
 
         /// <summary>Asks the engine for the licence; anything but "ok" opens the activation dialog.</summary>
@@ -177,8 +181,56 @@ namespace NitroMethod
                 return;
             }
             licensed = dialog.Licensed;
-            if (licensed) UpdateStart();
-            else Window.Close();
+            if (dialog.Trial != null) trial = dialog.Trial;
+            if (!licensed && trial == null)
+            {
+                Window.Close();
+                return;
+            }
+            ShowBanner();
+            UpdateStart();
+        }
+
+        private void ShowBanner()
+        {
+            Window.TrialBanner.Visibility = trial != null && !licensed ? Visibility.Visible : Visibility.Collapsed;
+            if (trial != null) Show(Window.TrialText, () => TrialCounts(trial, "trialBanner", "trialBannerLeft", "trialBannerDone"));
+        }
+
+        /// <summary>The trial's counts as text: the daily number (nothing used yet), what is left, or none left.</summary>
+        internal static string TrialCounts(TrialResult counts, string perDay, string left, string usedUp)
+        {
+            return counts.Remaining < 0 ? L.F(perDay, counts.PerDay)
+                : counts.Remaining > 0 ? L.F(left, counts.Remaining, counts.PerDay) : L.T(usedUp);
+        }
+
+        internal static string TrialError(ActivationException ex)
+        {
+            return L.T(ex.Code == "network" ? "trialNetwork" : ex.Code == "slow_down" ? "trialBusy" : "trialFail");
+        }
+
+        /// <summary>Takes the trial ticket that each run needs; its counts update the banner.</summary>
+        private async Task<bool> TakeTicket()
+        {
+            Window.StartButton.IsEnabled = false;
+            try
+            {
+                TrialResult ticket = await ActivationClient.TrialTicket(machine, Guid.NewGuid().ToString());
+                if (ticket.PerDay != -1) trial.PerDay = ticket.PerDay;
+                if (ticket.Remaining != -1) trial.Remaining = ticket.Remaining;
+                return true;
+            }
+            catch (ActivationException ex)
+            {
+                if (ex.Code == "trial_used_up") trial.Remaining = 0;
+                Say(ex.Code == "trial_used_up" ? L.T("trialLimit") : TrialError(ex));
+                return false;
+            }
+            finally
+            {
+                ShowBanner();
+                UpdateStart();
+            }
         }
 
         private void ShowPanel(StackPanel panel)
@@ -203,6 +255,7 @@ namespace NitroMethod
                 Say(L.T("incomplete"));
                 return;
             }
+            if (!licensed && !await TakeTicket()) return;
 
             string method = Method, source = input, target = output;
             ShowPanel(Window.ProgressPanel);

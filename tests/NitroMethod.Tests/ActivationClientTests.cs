@@ -78,5 +78,27 @@ namespace NitroMethod.Tests
             ActivationException offline = await Assert.ThrowsAsync<ActivationException>(() => ActivationClient.RequestCode("sam@example.com"));
             Assert.Equal("network", offline.Code);
         }
+
+        [Fact]
+        public async Task TrialCountsAreReadAndATicketIsRequired()
+        {
+            using (FakeServer server = new FakeServer())
+            {
+                server.Next(200, "{\"per_day\":3,\"remaining\":\"2\"}");
+                TrialResult status = await ActivationClient.TrialStatus("m1");
+                Assert.Equal(3, status.PerDay);
+                Assert.Equal(2, status.Remaining);
+
+                server.Next(200, "{\"ticket\":\"t1\",\"remaining\":1}");
+                TrialResult ticket = await ActivationClient.TrialTicket("m1", "n1");
+                Assert.Equal("t1", ticket.Ticket);
+                Assert.Equal(-1, ticket.PerDay);
+                Assert.Equal(1, ticket.Remaining);
+
+                server.Next(200, "{\"per_day\":3,\"remaining\":0}");
+                ActivationException ex = await Assert.ThrowsAsync<ActivationException>(() => ActivationClient.TrialTicket("m1", "n2"));
+                Assert.Equal("bad_response", ex.Code);
+            }
+        }
     }
 }
