@@ -6,6 +6,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Microsoft.Win32;
 
@@ -26,6 +28,7 @@ namespace NitroMethod
         private bool licensed;
         private TrialResult trial;
         private string reason, machine = "";
+        private Task inspection;
         private string snapBase;
         private bool snapRun, snapLicensed, snapTrial;
 
@@ -154,9 +157,57 @@ namespace NitroMethod
             {
                 reason = "engineMissing";
             }
+            if (snapBase != null)
+            {
+                Snapshot();
+                return;
+            }
             licensed = reason == null;
             UpdateStart();
             if (!licensed) Activate();
+        }
+
+        /// <summary>
+        /// Snapshot mode: the licence check's state is not acted on; the form is shown as asked,
+        /// drawn into BASE.png, and the window closes.
+        /// </summary>
+        private async void Snapshot()
+        {
+            licensed = snapLicensed;
+            if (snapTrial)
+            {
+                try
+                {
+                    trial = await ActivationClient.TrialStatus(machine);
+                    ShowBanner();
+                }
+                catch (ActivationException ex)
+                {
+                    Show(Window.TrialText, () => TrialError(ex));
+                    Window.TrialBanner.Visibility = Visibility.Visible;
+                }
+            }
+            UpdateStart();
+            if (inspection != null) await inspection;
+            if (snapRun && input != null) ShowProgress(Method);
+
+            FrameworkElement content = (FrameworkElement)Window.Content;
+            Window.UpdateLayout();
+            int width = (int)Math.Ceiling(content.ActualWidth), height = (int)Math.Ceiling(content.ActualHeight);
+            DrawingVisual drawing = new DrawingVisual();
+            using (DrawingContext context = drawing.RenderOpen())
+            {
+                // A right-to-left window is mirrored where it is shown, above its content.
+                if (L.IsRtl) context.PushTransform(new MatrixTransform(-1, 0, 0, 1, width, 0));
+                VisualBrush brush = new VisualBrush(content) { Viewbox = new Rect(0, 0, width, height), ViewboxUnits = BrushMappingMode.Absolute };
+                context.DrawRectangle(brush, null, new Rect(0, 0, width, height));
+            }
+            RenderTargetBitmap bitmap = new RenderTargetBitmap(width, height, 96, 96, PixelFormats.Pbgra32);
+            bitmap.Render(drawing);
+            PngBitmapEncoder encoder = new PngBitmapEncoder();
+            encoder.Frames.Add(BitmapFrame.Create(bitmap));
+            using (FileStream file = File.Create(snapBase + ".png")) encoder.Save(file);
+            Window.Close();
         }
 
         /// <summary>Reads the engine's "STATE MACHINE" line: the text key of its state, null for ok.</summary>
@@ -258,14 +309,9 @@ namespace NitroMethod
             if (!licensed && !await TakeTicket()) return;
 
             string method = Method, source = input, target = output;
-            ShowPanel(Window.ProgressPanel);
-            Show(Window.ProgressTitle, () => L.F("processingWith", method));
-            Show(Window.StageText, () => L.T("preparing"));
-            Window.Bar.Value = 0;
-            Window.CancelButton.IsEnabled = true;
+            ShowProgress(method);
             Stopwatch watch = Stopwatch.StartNew();
             Func<string> elapsed = () => L.F("secShort", (int)watch.Elapsed.TotalSeconds);
-            Show(Window.ElapsedText, elapsed);
             DispatcherTimer timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
             timer.Tick += (s, a) => Show(Window.ElapsedText, elapsed);
             timer.Start();
@@ -305,6 +351,16 @@ namespace NitroMethod
             ShowPanel(Window.DonePanel);
         }
 
+        private void ShowProgress(string method)
+        {
+            ShowPanel(Window.ProgressPanel);
+            Show(Window.ProgressTitle, () => L.F("processingWith", method));
+            Show(Window.StageText, () => L.T("preparing"));
+            Show(Window.ElapsedText, () => L.F("secShort", 0));
+            Window.Bar.Value = 0;
+            Window.CancelButton.IsEnabled = true;
+        }
+
         /// <summary>Shows one of the engine's stage lines: a stage word, with a percent after "processing".</summary>
         private void Stage(string line)
         {
@@ -340,10 +396,10 @@ namespace NitroMethod
             Window.ChosenPanel.Visibility = Visibility.Visible;
             DefaultOutput();
             UpdateStart();
-            Inspect();
+            inspection = Inspect();
         }
 
-        private async void Inspect()
+        private async Task Inspect()
         {
             string path = input;
             state = PatchState.Unreadable;
