@@ -23,6 +23,7 @@ namespace NitroMethod
 
         private readonly string machine;
         private TrialResult offer;
+        private bool closed;
         private readonly PendingActivation pending = PendingActivation.Load();
         private readonly DispatcherTimer poll = new DispatcherTimer { Interval = TimeSpan.FromSeconds(60) };
 
@@ -59,8 +60,12 @@ namespace NitroMethod
                 Close();
             };
             BuyLink.Click += (s, e) => Process.Start(BuyUrl);
-            poll.Tick += (s, e) => Check(false);
-            Closed += (s, e) => poll.Stop();
+            poll.Tick += (s, e) =>
+            {
+                if (closed) poll.Stop();
+                else Check(false);
+            };
+            Closed += (s, e) => closed = true;
             LoadTrial();
 
             if (new[] { "engineMissing", "verifyFail", "noDevice", "clock", "needInternet" }.Contains(reason))

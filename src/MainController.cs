@@ -163,6 +163,7 @@ namespace NitroMethod
                 return;
             }
             licensed = reason == null;
+            ShowBanner();
             UpdateStart();
             if (!licensed) Activate();
         }
