@@ -32,7 +32,7 @@ namespace NitroMethod
         private string snapBase;
         private bool snapRun, snapLicensed, snapTrial;
 
-        public MainController(string songPath)
+        public MainController(string videoPath)
         {
             Window = new MainWindow();
             MainWindow w = Window;
@@ -98,7 +98,7 @@ namespace NitroMethod
             w.TrialBuyButton.Click += (s, e) => Process.Start(ActivationWindow.BuyUrl);
             w.Loaded += (s, e) => CheckLicense();
 
-            if (songPath != null) w.Dispatcher.BeginInvoke(new Action(() => Choose(songPath)));
+            if (videoPath != null) w.Dispatcher.BeginInvoke(new Action(() => Choose(videoPath)));
             UpdateStart();
         }
 

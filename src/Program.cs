@@ -13,7 +13,7 @@ namespace NitroMethod
             app.ShutdownMode = ShutdownMode.OnMainWindowClose;
             try
             {
-                string snapBase = null, songPath = null;
+                string snapBase = null, videoPath = null;
                 bool run = false, licensed = false, trial = false;
                 for (int i = 0; i < args.Length; i++)
                 {
@@ -21,9 +21,9 @@ namespace NitroMethod
                     else if (args[i] == "--run") run = true;
                     else if (args[i] == "--licensed") licensed = true;
                     else if (args[i] == "--trial") trial = true;
-                    else if (songPath == null) songPath = args[i];
+                    else if (videoPath == null) videoPath = args[i];
                 }
-                var ctrl = new MainController(songPath);
+                var ctrl = new MainController(videoPath);
                 if (snapBase != null) ctrl.ArmSnapshot(snapBase, run, licensed, trial);
                 return app.Run(ctrl.Window);
             }
